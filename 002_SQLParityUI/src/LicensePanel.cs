@@ -164,7 +164,7 @@ internal sealed class LicensePanel : UserControl
         _status.ForeColor = AppLicense.IsAllowedToRun ? Color.DarkGreen : Color.DarkRed;
         // A trial can be started only while the status is NotStarted. Any trial, extension or
         // licence disables the trial button and its email box.
-        var canTrial = AppLicense.Status == LicenseStatus.NotStarted;
+        var canTrial = AppLicense.Status == LicenseStatus.Missing;
         _trial.Enabled = canTrial;
         _trialEmail.Enabled = canTrial;
     }
@@ -175,7 +175,7 @@ internal sealed class LicensePanel : UserControl
         _import.Enabled = !busy;
         // Busy disables every button so a second request cannot start. Once idle, the trial inputs
         // follow the same NotStarted rule as RefreshState.
-        var canTrial = !busy && AppLicense.Status == LicenseStatus.NotStarted;
+        var canTrial = !busy && AppLicense.Status == LicenseStatus.Missing;
         _trial.Enabled = canTrial;
         _trialEmail.Enabled = canTrial;
         _buy.Enabled = !busy;

@@ -102,9 +102,9 @@ internal sealed class PlanReviewForm : Form
             sb.AppendLine();
         }
         Section("CREATE OR CHANGE (nothing is deleted):",
-            steps.Where(s => s.Kind == PlanActionKind.CreateOrUpdate));
+            steps.Where(s => s.Kind == PlanActionKind.CopyFrom));
         Section("NEVER REPORT (stored in the settings; remove them on the Groups tab to see the difference again):",
-            steps.Where(s => s.Kind == PlanActionKind.SuppressFromDiff));
+            steps.Where(s => s.Kind == PlanActionKind.NeverReport));
         Section("DELETE (cannot be undone; asks for administrator approval):",
             steps.Where(s => s.IsRemoval));
         // TrimEnd drops the blank line left after the last section.

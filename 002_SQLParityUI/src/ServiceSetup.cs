@@ -133,10 +133,10 @@ internal static class ServiceSetup
 
                 // The saved SQL passwords belonged to the service and cannot be used here, so they are marked as not set and the owner
                 // enters them again afterwards.
-                foreach (var server in carried.Servers.Where(s => s.Authentication == AuthMode.SqlLogin)) server.SqlPasswordSet = false;
+                foreach (var server in carried.Servers.Where(s => s.Authentication == AuthMode.Sql)) server.SqlPasswordSet = false;
 
                 SettingsLoader.Save(carried, Path.Combine(Paths.RootFor(RunMode.User), "Configs", "SQLParity.json"));
-                if (carried.Servers.Exists(s => s.Authentication == AuthMode.SqlLogin))
+                if (carried.Servers.Exists(s => s.Authentication == AuthMode.Sql))
                     MessageBox.Show(owner, "Your settings were kept. The saved SQL passwords belonged to the service, so open the Servers tab and enter them again.",
                         ServiceName, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }

@@ -405,7 +405,7 @@ internal sealed class StatusPanel : UserControl
     }
 
     /// <summary>True when the server has the object, the same or different.</summary>
-    private static bool Has(CellState s) => s is CellState.Present or CellState.Changed;
+    private static bool Has(CellState s) => s is CellState.Present or CellState.Different;
 
     /// <summary>What a replica holds for an object, as a plain phrase.</summary>
     private static string StateWords(ObjectView v, string server)
@@ -417,8 +417,8 @@ internal sealed class StatusPanel : UserControl
                     && i.TargetReplica.Equals(server, StringComparison.OrdinalIgnoreCase))
                 || server.Equals(v.Reference, StringComparison.OrdinalIgnoreCase) => "has it",
             CellState.Present => "has it (same)",
-            CellState.Missing => "does not have it",
-            CellState.Changed => "has it, but different",
+            CellState.Absent => "does not have it",
+            CellState.Different => "has it, but different",
             CellState.Conflict => "has the name, but it is a different thing (fix by hand)",
             _ => "could not be read",
         };
@@ -449,20 +449,20 @@ internal sealed class StatusPanel : UserControl
             _targetServers = v.Servers
             .Where(s => !s.Equals(winner, StringComparison.OrdinalIgnoreCase)
                 && !v.IsCompareOnly(s)
-                && v.StateOf(s) is CellState.Present or CellState.Missing or CellState.Changed)
+                && v.StateOf(s) is CellState.Present or CellState.Absent or CellState.Different)
             .ToList();
         _copyTargets.Items.Clear();
         // When the source itself is different from the reference, even servers that are the same
         // still differ from the source, so they are ticked as well.
-        var sourceIsChanged = v.StateOf(winner) == CellState.Changed;
+        var sourceIsChanged = v.StateOf(winner) == CellState.Different;
         foreach (var s in _targetServers)
         {
             var st = v.StateOf(s);
-            var differs = st is CellState.Missing or CellState.Changed || sourceIsChanged;
+            var differs = st is CellState.Absent or CellState.Different || sourceIsChanged;
             var label = st switch
             {
-                CellState.Missing => s + "   (does not have it: it will be created)",
-                CellState.Changed => s + "   (has it, but different: it will be changed)",
+                CellState.Absent => s + "   (does not have it: it will be created)",
+                CellState.Different => s + "   (has it, but different: it will be changed)",
                 _ => differs ? s + "   (has it: it will be changed to match " + winner + ")"
                              : s + "   (already the same)",
             };
@@ -539,7 +539,7 @@ internal sealed class StatusPanel : UserControl
                 ? s => plan.LeaveOf(s) is null ? null : false
                 : null);
             else { _copyTargets.Items.Clear(); _targetServers = []; }
-            _neverOnLeft.Checked = plan.Mode == PlanMode.Like && (plan.Leave?.Values.Contains(LeaveKind.NeverReport) ?? false);
+            _neverOnLeft.Checked = plan.Mode == PlanMode.Like && (plan.Leave?.Values.Contains(LeaveKind.Never) ?? false);
 
             var dump = v.InfoOnly;
             var isCfg = ObjectKinds.IsConfig(v.ObjectType);
@@ -561,7 +561,7 @@ internal sealed class StatusPanel : UserControl
             // has the object.
             var copy = plan.Mode == PlanMode.Like && src is not null && _rbCopy.Enabled;
             _rbCopy.Checked = copy;
-            _rbDelete.Checked = plan.Mode == PlanMode.Delete;
+            _rbDelete.Checked = plan.Mode == PlanMode.RemoveAll;
             _rbNever.Checked = plan.Mode == PlanMode.NeverReport;
             _rbNone.Checked = !copy && !_rbDelete.Checked && !_rbNever.Checked;
             _copyBox.Enabled = _rbCopy.Checked;
@@ -622,7 +622,7 @@ internal sealed class StatusPanel : UserControl
             {
                 var v = r.View!;
                 if (_rbCopy.Checked) return v.InfoOnly || SourceFor(v) is null ? null : RowPlan.Like(SourceFor(v)!);
-                if (_rbDelete.Checked) return !ObjectKinds.CanDelete(v.ObjectType) || !v.Servers.Any(v.ExistsOn) ? null : new RowPlan(PlanMode.Delete);
+                if (_rbDelete.Checked) return !ObjectKinds.CanDelete(v.ObjectType) || !v.Servers.Any(v.ExistsOn) ? null : new RowPlan(PlanMode.RemoveAll);
                 if (_rbNever.Checked) return !v.IgnorableServers.Any() ? null : new RowPlan(PlanMode.NeverReport);
                 return RowPlan.None;
             });
@@ -642,9 +642,9 @@ internal sealed class StatusPanel : UserControl
             for (var i = 0; i < _targetServers.Count; i++)
                 if (!_copyTargets.GetItemChecked(i))
                     sel[_targetServers[i]] =
-                        leaveNever && v0.StateOf(_targetServers[i]) == CellState.Missing
-                            ? LeaveKind.NeverReport
-                            : LeaveKind.AsIs;
+                        leaveNever && v0.StateOf(_targetServers[i]) == CellState.Absent
+                            ? LeaveKind.Never
+                            : LeaveKind.Skip;
             var plan = RowPlan.Like(winner);
             foreach (var kv in sel) plan = plan.WithLeave(kv.Key, kv.Value);
             SetPlans([row0], _ => plan);
@@ -652,7 +652,7 @@ internal sealed class StatusPanel : UserControl
         }
 
         var p = _rbDelete.Checked
-            ? new RowPlan(PlanMode.Delete)
+            ? new RowPlan(PlanMode.RemoveAll)
             : _rbNever.Checked
                 ? new RowPlan(PlanMode.NeverReport)
                 : RowPlan.None;
@@ -663,7 +663,7 @@ internal sealed class StatusPanel : UserControl
     private static string DescribePlan(IReadOnlyList<PlanAction> actions)
         => string.Join("; ", actions.Select(a => a.Kind switch
         {
-            PlanActionKind.Copy => "Copy from " + a.From + " to " + string.Join(", ", a.Servers),
+            PlanActionKind.CopyFrom => "Copy from " + a.From + " to " + string.Join(", ", a.Servers),
             PlanActionKind.Remove when a.Servers.Count == 0 => "Delete from every server that has it",
             PlanActionKind.Remove => "Delete from " + string.Join(", ", a.Servers),
             _ => "Never report on " + string.Join(", ", a.Servers),
@@ -1018,12 +1018,12 @@ internal sealed class StatusPanel : UserControl
     /// </summary>
     private static string Summary(RunResult run)
     {
-        int total = run.AllItems.Count;
+        int total = run.AllItems.Count();
         var shown = run.AllItems.GroupBy(i => i.InstanceKey).Select(g => g.First()).ToList();
         var fixable = shown.Count(IsFixable);
         // Counts come from one item per instance key, so an object found through two groups on the
         // same servers counts once.
-        var applied = shown.Count(i => i.Applied == ApplyStatus.Applied);
+        var applied = shown.Count(i => i.Applied == ApplyStatus.Succeeded);
         var notFixable = shown.Where(i => !i.AutoFixable).ToList();
         var text = $"{shown.Count} difference(s)" + (total > shown.Count ? $" (found {total} times across groups on the same servers)" : "") + $": {fixable} fixable";
         if (applied > 0) text += $", {applied} applied";
@@ -1041,7 +1041,7 @@ internal sealed class StatusPanel : UserControl
     }
 
     /// <summary>Fixable and not already applied.</summary>
-    private static bool IsFixable(DriftItem i) => i.AutoFixable && i.Applied != ApplyStatus.Applied;
+    private static bool IsFixable(DriftItem i) => i.AutoFixable && i.Applied != ApplyStatus.Succeeded;
 
     private static void FillFilterList(MultiSelectBox box, IEnumerable<string> values)
     {
@@ -1055,7 +1055,7 @@ internal sealed class StatusPanel : UserControl
         {
             "Fixable" => r.Items.Any(IsFixable),
             "Not fixable" => r.Items.Any(i => !i.AutoFixable),
-            "Applied OK" => r.Items.Any(i => i.Applied == ApplyStatus.Applied),
+            "Applied OK" => r.Items.Any(i => i.Applied == ApplyStatus.Succeeded),
             "Apply failed" => r.Items.Any(i => i.Applied == ApplyStatus.Failed),
             "Missing" => r.Items.Any(i => i.Kind == DriftKind.Missing),
             "Different" => r.Items.Any(i => i.Kind == DriftKind.Different),
@@ -1200,7 +1200,7 @@ internal sealed class StatusPanel : UserControl
     /// <summary>True when any server in the settings authenticates with a SQL login.</summary>
     private static bool UsesSqlLogin()
     {
-        try { return SettingsLoader.Load().Servers.Any(s => s.Authentication == AuthMode.SqlLogin); }
+        try { return SettingsLoader.Load().Servers.Any(s => s.Authentication == AuthMode.Sql); }
         catch (Exception ex) when (ex is System.Text.Json.JsonException or InvalidDataException or IOException or UnauthorizedAccessException) { return false; }
     }
 
@@ -1554,8 +1554,8 @@ internal sealed class StatusPanel : UserControl
             RowPlan? plan;
             // Only a reference picked by the person that lacks the object turns the preset into
             // Delete: the person has said the object should not exist.
-            if (_refExplicit.Contains(key) && v.StateOf(v.Reference) == CellState.Missing)
-                plan = v.Servers.Any(v.ExistsOn) ? new RowPlan(PlanMode.Delete) : null;
+            if (_refExplicit.Contains(key) && v.StateOf(v.Reference) == CellState.Absent)
+                plan = v.Servers.Any(v.ExistsOn) ? new RowPlan(PlanMode.RemoveAll) : null;
             else
                 plan = SourceFor(v) is { } source ? RowPlan.Like(source) : null;
             // A plan that would carry out no action is not stored, so a row whose servers already
@@ -1835,7 +1835,7 @@ internal sealed class StatusPanel : UserControl
         public string Key => View?.Key ?? "E|" + ErrorGroup + "|" + Error;
         public DateTime? LastSeen => View is not null && View.CheckedUtc != default ? View.CheckedUtc.ToLocalTime() : null;
         public string Result => Items.Any(i => i.Applied == ApplyStatus.Failed) ? "Failed"
-            : Items.Any(i => i.Applied == ApplyStatus.Applied) ? "Applied" : "";
+            : Items.Any(i => i.Applied == ApplyStatus.Succeeded) ? "Applied" : "";
         public string LastUsed => Items.Select(i => i.Activity).FirstOrDefault(a => a is not null)?.Short() ?? "";
         public string Problems => View?.Problems() ?? "The check failed for this group";
 
@@ -1863,16 +1863,16 @@ internal sealed class StatusPanel : UserControl
             var isReference = server.Equals(v.Reference, StringComparison.OrdinalIgnoreCase);
             // The reference counts as existing unless it is Missing, so an unread or conflicting
             // reference still makes the other servers show as same.
-            var refExists = v.StateOf(v.Reference) != CellState.Missing;
+            var refExists = v.StateOf(v.Reference) != CellState.Absent;
             var own = v.OwnItem(server);
             return v.StateOf(server) switch
             {
                 CellState.NotRead => ("not read", NotRead),
-                CellState.Missing => (isReference ? "MISSING (reference)" : "MISSING", Absent),
-                CellState.Changed => ("DIFFERENT", Changed),
+                CellState.Absent => (isReference ? "MISSING (reference)" : "MISSING", Absent),
+                CellState.Different => ("DIFFERENT", Changed),
                 CellState.Conflict => ("CONFLICT", Absent),
                 _ => (isReference ? "present (reference)"
-                    : own?.Applied == ApplyStatus.Applied ? "fixed"
+                    : own?.Applied == ApplyStatus.Succeeded ? "fixed"
                     : refExists ? "same" : "present", Present)
             };
         }

@@ -76,7 +76,7 @@ public static class DriftEngine
                 Target = hasTgt ? (hide ? (hasSrc ? "(hidden, different)" : "(hidden)") : tgtVal) : null,
                 Direction = (hasSrc, hasTgt) switch
                 {
-                    (true, false) => DiffDirection.Missing,
+                    (true, false) => DiffDirection.MissingOnTarget,
                     (false, true) => DiffDirection.ExtraOnTarget,
                     _ => DiffDirection.Changed,
                 },
@@ -255,7 +255,7 @@ public static class DriftEngine
                 var mapping = s.Mappings.FirstOrDefault(x => (x.LocalLogin ?? "(all other logins)") == login);
                 // A mapping that exists only on the target gets no statement and no manual action,
                 // in keeping with the never-delete rule.
-                if (m.Direction == DiffDirection.Missing && mapping is not null)
+                if (m.Direction == DiffDirection.MissingOnTarget && mapping is not null)
                     drift.Statements.AddRange(ScriptBuilder.MappingStatements(s, mapping, target, drift));
                 else if (m.Direction == DiffDirection.Changed)
                     drift.ManualActions.Add($"Linked server {s.Name}: the mapping for '{login}' differs ({m.Source} vs {m.Target}); " +

@@ -249,9 +249,9 @@ public static class ScriptBuilder
     /// Creates or updates an operator with msdb.dbo.sp_add_operator /
     /// sp_update_operator.
     /// </summary>
-    public static List<string> UpsertOperator(OperatorInfo o, bool exists)
+    public static List<string> UpsertOperator(OperatorInfo o, bool existing)
     {
-        var procedure = exists ? "sp_update_operator" : "sp_add_operator";
+        var procedure = existing ? "sp_update_operator" : "sp_add_operator";
         return [
             $"EXEC msdb.dbo.{procedure} @name = {SqlText.Lit(o.Name)}, @enabled = {SqlText.Bit(o.Enabled)}, " +
             $"@email_address = {SqlText.Lit(o.Email)}, @pager_address = {SqlText.Lit(o.Pager)}, @netsend_address = {SqlText.Lit(o.NetSend)}, " +
@@ -291,16 +291,16 @@ public static class ScriptBuilder
     /// two servers ended up with different step ids. Without the header flag
     /// only the enabled state of the job is updated.
     /// </summary>
-    public static string UpdateJob(JobInfo j, JobInfo? existingOnTarget, bool enabled, bool header, bool children)
+    public static string UpdateJob(JobInfo j, JobInfo? existingOnTarget, bool enabled, bool updateHeader, bool replaceSteps)
     {
         var sb = new StringBuilder();
         sb.AppendLine("SET XACT_ABORT ON; BEGIN TRAN;");
         // Children go before the header update because the header call's @start_step_id must name
         // a step that the rebuild has already re-added.
-        if (children) AppendChildren(sb, j, existingOnTarget);
+        if (replaceSteps) AppendChildren(sb, j, existingOnTarget);
         // @start_step_id rides along on the header call so the remove/re-add
         // above can't leave the job pointing at a step that's gone.
-        if (header)
+        if (updateHeader)
         {
             AppendCategory(sb, j.Category);
             AppendOwner(sb, j.Owner);

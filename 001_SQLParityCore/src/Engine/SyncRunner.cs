@@ -511,11 +511,11 @@ public sealed class SyncRunner
         {
             // Each item opens its own connection, and its statements run in order with no
             // transaction. A failure partway through leaves the earlier statements applied.
-            await using var connection = new SqlConnection(SnapshotReader.ConnectionString(connectionTarget, _settings, credential));
+            using var connection = new SqlConnection(SnapshotReader.ConnectionString(connectionTarget, _settings, credential));
             await connection.OpenAsync(ct);
             foreach (var statement in item.Statements)
             {
-                await using var cmd = connection.CreateCommand();
+                using var cmd = connection.CreateCommand();
                 cmd.CommandTimeout = _settings.CommandTimeoutSeconds;
                 cmd.CommandText = statement;
                 await cmd.ExecuteNonQueryAsync(ct);

@@ -15,8 +15,8 @@ public sealed record PlanAction(PlanActionKind Kind, string Group, string Object
 {
     /// <summary>The one write this is, or nothing if it is not a write.</summary>
     public ApplyTarget ToApply() => Kind == PlanActionKind.CopyFrom && From != null && Servers.Count > 0
-        ? new ApplyTarget(Group, ObjectType, Name, Servers[0], createOnly: false, explicitOnly: false,
-            siblings: Servers.ToList(), sourceServer: From)
+        ? new ApplyTarget(Group, ObjectType, Name, Servers[0], CopyToOthers: false, Reverse: false,
+            OnlyTo: Servers.ToList(), CopyFrom: From)
         : null;
 
     /// <summary>

@@ -5,9 +5,9 @@ namespace SQLParity.Core.Models;
 public enum DiffDirection
 {
     Match,      // Present on both, no difference
-    Different,  // Present on both, different
-    MissingInTarget,
-    ExtraInTarget
+    Changed,    // Present on both, different
+    MissingOnTarget,
+    ExtraOnTarget
 }
 
 public sealed class FieldDiff

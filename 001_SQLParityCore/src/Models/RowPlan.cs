@@ -37,7 +37,7 @@ public sealed record RowPlan(PlanMode Mode, string Winner = null, IReadOnlyDicti
     {
         // Works on a copy with a case-insensitive comparer, so this plan is never changed and
         // callers get a new one.
-        var m = new Dictionary<string, LeaveKind>(Leave ?? new Dictionary<string, LeaveKind>(),
+        var m = (Leave ?? new Dictionary<string, LeaveKind>()).ToDictionary(kv => kv.Key, kv => kv.Value,
             StringComparer.OrdinalIgnoreCase);
         // Replaces any entry for this server whatever its case.
         m[server] = kind;
@@ -46,7 +46,7 @@ public sealed record RowPlan(PlanMode Mode, string Winner = null, IReadOnlyDicti
 
     public RowPlan WithoutLeave(string server)
     {
-        var m = new Dictionary<string, LeaveKind>(Leave ?? new Dictionary<string, LeaveKind>(),
+        var m = (Leave ?? new Dictionary<string, LeaveKind>()).ToDictionary(kv => kv.Key, kv => kv.Value,
             StringComparer.OrdinalIgnoreCase);
         // Removing a server that is not there does nothing, but a new plan is still returned.
         m.Remove(server);

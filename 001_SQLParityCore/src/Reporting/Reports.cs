@@ -34,7 +34,7 @@ public static class ReportWriter
 			foreach (var item in g.Items)
 			{
 				sb.AppendLine($"  [{item.Kind,-9}] {item.ObjectType,-12} {item.Name}  ->  {item.TargetReplica}"
-					+ (item.Applied == ApplyStatus.None ? "" : $"  ({item.Applied})"));
+					+ (item.Applied == ApplyStatus.NotApplied ? "" : $"  ({item.Applied})"));
 				if (item.Note != null)
 				{
 					sb.AppendLine($"      {item.Note}");
@@ -150,7 +150,7 @@ public static class ReportWriter
 				{
 					string kcls = item.Kind == DriftKind.Conflict ? "bad" : item.Kind == DriftKind.Extra ? "muted" : "warn";
 					sb.Append($"<div class=\"card\"><strong>{em(item.Name)}</strong> <span class=\"pill {kcls}\">{item.Kind}</span> on {em(item.TargetReplica)}");
-					if (item.Applied != ApplyStatus.None)
+					if (item.Applied != ApplyStatus.NotApplied)
 					{
 						sb.Append($" <span class=\"pill {(item.Applied == ApplyStatus.Succeeded ? "ok" : "bad")}\">{item.Applied}</span>");
 					}
