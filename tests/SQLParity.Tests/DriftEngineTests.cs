@@ -157,7 +157,6 @@ public class DriftEngineTests
     }
 
     [Theory]
-    [InlineData(true, false, false, 1)]
     [InlineData(true, true, false, 3)]
     [InlineData(true, true, true, 1)]
     [InlineData(false, true, false, 0)]

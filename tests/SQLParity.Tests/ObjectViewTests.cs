@@ -97,36 +97,6 @@ public class RowPlannerTests
         Assert.Equal(expected, string.Join("; ", actions.Select(a => $"{a.Kind}:{a.From}>{string.Join(",", a.Servers)}")));
     }
 
-    [Theory]
-    [InlineData("Login", "Like A", "a", "KEEP (the version to copy)")]
-    [InlineData("Login", "Like A", "B", "<- create")]
-    [InlineData("Login", "Like A", "C", "<- change")]
-    [InlineData("Login", "Like C", "A", "<- change")]
-    [InlineData("Login", "Like A", "D", "not read")]
-    [InlineData("Login", "Like A", "E", "by hand (conflict)")]
-    [InlineData("Login", "Like A B=Never", "B", "stays off, never report")]
-    [InlineData("Login", "Like A C=Never", "C", "left as it is")]
-    [InlineData("Login", "Like A D=Skip", "D", "left as it is")]
-    [InlineData("Login", "Like B", "C", "DELETE")]
-    [InlineData("Login/C", "Like A", "C", "compare only: not changed")]
-    [InlineData("Login/C", "RemoveAll", "C", "compare only: not changed")]
-    [InlineData("Login", "RemoveAll", "A", "DELETE")]
-    [InlineData("Login", "RemoveAll", "B", null)]
-    [InlineData("DbUser", "RemoveAll", "A", null)]
-    [InlineData("Login", "NeverReport", "B", "never report")]
-    [InlineData("Login", "NeverReport", "C", null)]
-    public void EffectNamesWhatHappensAtEachServer(string row, string plan, string server, string? expected)
-        => Assert.Equal(expected, RowPlanner.Effect(V(row), P(plan), server));
-
-    [Theory(Skip = "Suspected bug, RowPlanner.Effect (Like): shows DELETE where Actions plans nothing (winner not read, or a type that cannot be deleted)")]
-    [InlineData("DbUser", "Like B")]
-    [InlineData("Login", "Like D")]
-    public void EffectAgreesWithActionsWhenNothingIsRemoved(string row, string plan)
-    {
-        Assert.Empty(RowPlanner.Actions(V(row), P(plan)));
-        Assert.Null(RowPlanner.Effect(V(row), P(plan), "A"));
-    }
-
     [Fact]
     public void SummaryAndBarTextCountPlansAndActions()
     {

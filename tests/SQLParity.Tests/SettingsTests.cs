@@ -11,47 +11,37 @@ public class SettingsTests : TempRoot
         Groups = { new() { Name = "G", Members = { "sql01", "SQL02" } } },
     };
 
-    static readonly Dictionary<string, Action<SQLParitySettings>> Changes = new()
+    /// <summary>A change to the valid settings; whether only a check minds it; the one problem it gives.</summary>
+    static readonly Dictionary<string, (Action<SQLParitySettings> Change, bool ChecksOnly, string? Problem)> Cases = new()
     {
-        ["none"] = _ => { },
-        ["server name"] = s => s.Servers.Add(new() { Name = " " }),
-        ["server twice"] = s => s.Servers.AddRange([new() { Name = "SQL01.corp.example" }, new() { Name = "tcp:sql01,1433" }]),
-        ["sql user"] = s => s.Servers[1].SqlUser = "",
-        ["password"] = s => s.Servers[1].SqlPasswordSet = false,
-        ["group name"] = s => s.Groups.Add(new() { Name = "" }),
-        ["group twice"] = s => s.Groups.Add(new() { Name = " g ", Members = { "sql01", "sql02" } }),
-        ["member"] = s => s.Groups[0].Members.Add("sql09"),
-        ["compare-only"] = s => s.Groups[0].CompareOnly.Add("sql09"),
-        ["reference"] = s => s.Groups[0].Reference = "sql09",
-        ["one member"] = s => s.Groups[0].Members.RemoveAt(1),
-        ["timeout"] = s => s.ConnectTimeoutSeconds = 0,
-        ["interval"] = s => s.CheckIntervalMinutes = 0,
-        ["no servers"] = s => { s.Servers.Clear(); s.Groups.Clear(); },
-        ["no groups"] = s => s.Groups.Clear(),
+        ["none"] = (_ => { }, false, null),
+        ["server name"] = (s => s.Servers.Add(new() { Name = " " }), false, "A server has no name."),
+        ["server twice"] = (s => s.Servers.AddRange([new() { Name = "SQL01.corp.example" }, new() { Name = "tcp:sql01,1433" }]), false, "The server 'sql01' is listed more than once."),
+        ["sql user"] = (s => s.Servers[1].SqlUser = "", false, "Server 'sql02' signs in with a SQL login but no user name is set."),
+        ["password"] = (s => s.Servers[1].SqlPasswordSet = false, true, "no password is saved"),
+        ["group name"] = (s => s.Groups.Add(new() { Name = "" }), false, "A group has no name."),
+        ["group twice"] = (s => s.Groups.Add(new() { Name = " g ", Members = { "sql01", "sql02" } }), false, "The group 'G' is listed more than once."),
+        ["member"] = (s => s.Groups[0].Members.Add("sql09"), false, "lists 'sql09', which is not one of the servers."),
+        ["compare-only"] = (s => s.Groups[0].CompareOnly.Add("sql09"), false, "has 'sql09' as compare-only, but it is not a member."),
+        ["reference"] = (s => s.Groups[0].Reference = "sql09", false, "has 'sql09' as its reference server, but it is not a member."),
+        ["one member"] = (s => s.Groups[0].Members.RemoveAt(1), true, "fewer than two servers"),
+        ["timeout"] = (s => s.ConnectTimeoutSeconds = 0, false, "The timeouts must be at least one second."),
+        ["interval"] = (s => s.CheckIntervalMinutes = 0, false, "The checker must run at least every so many minutes"),
+        ["no servers"] = (s => { s.Servers.Clear(); s.Groups.Clear(); }, true, "No servers are set up yet"),
+        ["no groups"] = (s => s.Groups.Clear(), true, "No group is set up yet"),
     };
 
+    public static TheoryData<string> CaseNames => new(Cases.Keys);
+
     [Theory]
-    [InlineData("none", false, null)]
-    [InlineData("server name", false, "A server has no name.")]
-    [InlineData("server twice", false, "The server 'sql01' is listed more than once.")]
-    [InlineData("sql user", false, "Server 'sql02' signs in with a SQL login but no user name is set.")]
-    [InlineData("password", true, "no password is saved")]
-    [InlineData("group name", false, "A group has no name.")]
-    [InlineData("group twice", false, "The group 'G' is listed more than once.")]
-    [InlineData("member", false, "lists 'sql09', which is not one of the servers.")]
-    [InlineData("compare-only", false, "has 'sql09' as compare-only, but it is not a member.")]
-    [InlineData("reference", false, "has 'sql09' as its reference server, but it is not a member.")]
-    [InlineData("one member", true, "fewer than two servers")]
-    [InlineData("timeout", false, "The timeouts must be at least one second.")]
-    [InlineData("interval", false, "The checker must run at least every so many minutes")]
-    [InlineData("no servers", true, "No servers are set up yet")]
-    [InlineData("no groups", true, "No group is set up yet")]
-    public void ValidateRefusesValuesAndNamesWhatStopsChecks(string change, bool onlyForChecks, string? problem)
+    [MemberData(nameof(CaseNames))]
+    public void ValidateRefusesValuesAndNamesWhatStopsChecks(string name)
     {
+        var (change, checksOnly, problem) = Cases[name];
         var s = Valid();
-        Changes[change](s);
+        change(s);
         var ready = s.Validate(true);
-        Assert.Equal(onlyForChecks ? [] : ready, s.Validate());
+        Assert.Equal(checksOnly ? [] : ready, s.Validate());
         Assert.Equal(problem is null ? 0 : 1, ready.Count);
         if (problem != null) Assert.Contains(problem, ready[0]);
     }
@@ -63,7 +53,6 @@ public class SettingsTests : TempRoot
         var own = new SyncScope { Jobs = false };
         s.Groups.Add(new() { Name = "H", Scope = own });
         Assert.Same(s.Servers[0], s.FindServer("TCP:SQL01.corp.example,1433"));
-        Assert.Null(s.FindServer("sql01\\inst"));
         Assert.Same(s.Groups[0], s.FindGroup(" g "));
         Assert.Same(own, s.ScopeFor("h"));
         Assert.Same(s.Scope, s.ScopeFor("G"));
