@@ -1,5 +1,6 @@
 using Serilog;
 using SQLParity.Core.Config;
+using SQLParity.Core.Licensing;
 
 namespace SQLParity.UI;
 
@@ -18,6 +19,32 @@ internal static class Program
     /// with the process id of the copy that started it.
     /// </summary>
     public const string RestartedSwitch = "--restarted";
+
+    /// <summary>
+    /// The elevated saves and service set-up run by a second copy of this program, then the tray
+    /// application itself.
+    /// </summary>
+    [STAThread]
+    public static int Main(string[] args)
+    {
+        string? Arg(int i) => args.Length > i ? args[i] : null;
+        switch (Arg(0))
+        {
+            case InstallConfigSwitch when Arg(1) is { } settings: return InstallConfig(settings, Arg(2) ?? "");
+            case ServiceSetup.InstallSwitch when Arg(1) is { } request: return ServiceSetup.RunInstall(request);
+            case ServiceSetup.RemoveSwitch when Arg(1) is { } returnTo: return ServiceSetup.RunRemove(returnTo);
+            case RestartedSwitch when int.TryParse(Arg(1), out var pid): WaitForExit(pid); break;
+        }
+        Log.Logger = new LoggerConfiguration()
+            .WriteTo.File(Path.Combine(Paths.LogDir, "sqlparity-ui-.log"), rollingInterval: RollingInterval.Day, retainedFileCountLimit: 30)
+            .CreateLogger();
+        AppLicense.Initialize();
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new TrayApplicationContext());
+        Log.CloseAndFlush();
+        return 0;
+    }
 
     /// <summary>
     /// The new copy gets this process id so it can wait for this one to exit before taking over.

@@ -26,8 +26,9 @@ internal static class ScreenFit
         };
 
         // Deferred with BeginInvoke so the fit runs after WinForms finishes its own rescale for
-        // the new DPI.
-        form.DpiChanged += (_, _) => form.BeginInvoke(new Action(() =>
+        // the new DPI. Mono's Windows Forms has no DpiChanged, so it is hooked only where it exists.
+        if (typeof(System.Windows.Forms.Form).GetEvent("DpiChanged") is not null) HookDpiChanged();
+        void HookDpiChanged() => form.DpiChanged += (_, _) => form.BeginInvoke(new Action(() =>
         {
             designClient ??= form.ClientSize;
             Apply(form, scrollContent, designClient.Value);
