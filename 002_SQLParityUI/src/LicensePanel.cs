@@ -15,7 +15,7 @@ namespace SQLParity.UI;
 /// </summary>
 internal sealed class LicensePanel : UserControl
 {
-    private const string BuyUrl = "https://www.parity-vendor.example/products_services";
+    private const string BuyUrl = AppLicense.PurchaseUrl;
 
     private readonly Label _status;
     private readonly Label _message;

@@ -51,6 +51,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         _watch.Tick += (_, _) => Watch();
         _watch.Start();
 
+        if (AppLicense.ExpiryWarning() is { } expiring) _tray.ShowBalloonTip(10000, "SQLParity", expiring, ToolTipIcon.Warning);
         _form.ShowTab(!AppLicense.IsAllowedToRun ? MainTab.License : SettingsEditor.NeedsSetup ? MainTab.Servers : MainTab.Drift);
     }
 

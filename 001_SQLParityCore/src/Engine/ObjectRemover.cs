@@ -17,7 +17,7 @@ public static class ObjectRemover
         ["Login"] = ("SELECT name FROM sys.server_principals WHERE name = @name", n => "DROP LOGIN " + SqlText.Id(n)),
         ["Job"] = ("SELECT name FROM msdb.dbo.sysjobs WHERE name = @name", _ => "EXEC msdb.dbo.sp_delete_job @job_name = @name"),
         ["Operator"] = ("SELECT name FROM msdb.dbo.sysoperators WHERE name = @name", _ => "EXEC msdb.dbo.sp_delete_operator @name = @name"),
-        ["LinkedServer"] = ("SELECT name FROM sys.servers WHERE name = @name", _ => "EXEC master.dbo.sp_dropserver @server = @name, @droplogins = N'droplogins'"),
+        ["LinkedServer"] = ("SELECT name FROM sys.servers WHERE name = @name AND is_linked = 1", _ => "EXEC master.dbo.sp_dropserver @server = @name, @droplogins = N'droplogins'"),
     };
 
     /// <summary>Why this object may not be removed in this group, or null when it may.</summary>
