@@ -46,12 +46,8 @@ public static class CredentialStore
     /// <summary>Replaces the store with these passwords, protected.</summary>
     public static void Save(IReadOnlyDictionary<string, string> passwords, string? credentialPath = null)
     {
-        var path = credentialPath ?? Paths.CredentialFile;
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         var protectedValues = passwords.ToDictionary(kv => kv.Key, kv => Protect(kv.Value), StringComparer.OrdinalIgnoreCase);
-        var tmp = path + ".tmp";
-        File.WriteAllText(tmp, JsonSerializer.Serialize(protectedValues, SettingsLoader.JsonOptions));
-        File.Move(tmp, path, overwrite: true);
+        SettingsLoader.WriteThrough(credentialPath ?? Paths.CredentialFile, JsonSerializer.Serialize(protectedValues, SettingsLoader.JsonOptions));
     }
 
     private static Dictionary<string, string> ReadProtected(string? credentialPath)

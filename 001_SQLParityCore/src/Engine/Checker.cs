@@ -165,7 +165,6 @@ public sealed class Checker
             _status = change(_status);
             _status.HeartbeatUtc = DateTime.UtcNow;
             _status.Version = _version;
-            if (!_status.Running && _status.NextRunUtc is not null) _status.NextRunUtc = _nextRunUtc;
             try { StatusStore.Write(_status); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {

@@ -389,8 +389,7 @@ public sealed class Interpreter
     }
 
     private OperatorState FindOperator(string name)
-        => _s.Operators.FirstOrDefault(o => o.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
-           ?? throw new StandInSqlException(14262, $"The specified @name ('{name}') does not exist.");
+        => FindOperatorOrNull(name) ?? throw new StandInSqlException(14262, $"The specified @name ('{name}') does not exist.");
 
     private void Operator(Args a, bool add)
     {
@@ -398,7 +397,7 @@ public sealed class Interpreter
         OperatorState o;
         if (add)
         {
-            if (_s.Operators.Any(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
+            if (FindOperatorOrNull(name) is not null)
                 throw new StandInSqlException(14261, $"The specified @name ('{name}') already exists.");
             _s.Operators.Add(o = new OperatorState { Name = name });
         }
@@ -768,7 +767,8 @@ public sealed class Interpreter
         }
         Expect("TO");
         var grantee = Name();
-        var state = verb == "DENY" ? "DENY" : Accept("WITH") ? (Expect2("GRANT", "OPTION"), "GRANT_WITH_GRANT_OPTION").Item2 : "GRANT";
+        var state = verb == "DENY" ? "DENY" : "GRANT";
+        if (verb != "DENY" && Accept("WITH")) { Expect("GRANT"); Expect("OPTION"); state = "GRANT_WITH_GRANT_OPTION"; }
         var entry = new PermissionState { Permission = permission, State = state, Class = cls, Securable = securable, Column = column };
 
         var db = _session.Database.Equals("master", StringComparison.OrdinalIgnoreCase) && cls == 0 && _cat.Login(grantee) is { } login ? null : CurrentDatabase;
@@ -792,13 +792,6 @@ public sealed class Interpreter
         target.RemoveAll(p => p.Permission == permission && p.Class == cls && string.Equals(p.Securable, entry.Securable, StringComparison.OrdinalIgnoreCase)
                               && string.Equals(p.Column, column, StringComparison.OrdinalIgnoreCase));
         target.Add(entry);
-    }
-
-    private (bool, bool) Expect2(string a, string b)
-    {
-        Expect(a);
-        Expect(b);
-        return (true, true);
     }
 }
 
