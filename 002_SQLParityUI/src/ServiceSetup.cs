@@ -162,6 +162,7 @@ internal static class ServiceSetup
     /// <summary>The elevated install, run by the second copy of the program.</summary>
     public static int RunInstall(string requestFile)
     {
+        var created = false;
         try
         {
             AppMode.Force(RunMode.Service);
@@ -190,6 +191,7 @@ internal static class ServiceSetup
                 if (!string.IsNullOrEmpty(request.Password)) create.AddRange(["password=", request.Password]);
             }
             if (Run("sc.exe", create) != 0) return ExitCreateFailed;
+            created = true;   // a later step that fails deletes the service again, so a retry does not find it already there
 
             Paths.EnsureAll();   // the folders exist first, so the permissions below land where the service will actually write
 
@@ -207,7 +209,11 @@ internal static class ServiceSetup
 
             // Only after the service exists: the stored passwords are tied to the account that just changed, so handing them over any
             // earlier would produce decrypt failures that look like anything but what they are.
-            if (ConfigInstaller.Install(settings, request.Changes).Count > 0) return ExitInvalid;
+            if (ConfigInstaller.Install(settings, request.Changes).Count > 0)
+            {
+                Run("sc.exe", ["delete", ServiceName]);
+                return ExitInvalid;
+            }
 
             Run("sc.exe", ["description", ServiceName, "Keeps logins, Agent jobs, operators and linked servers the same across SQL Server instances (availability group replicas, DR pairs, any set of servers)."]);
             Run("sc.exe", ["failure", ServiceName, "reset=", "86400", "actions=", "restart/60000/restart/60000/restart/60000"]);
@@ -217,6 +223,7 @@ internal static class ServiceSetup
         catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or
                                           System.Text.Json.JsonException or InvalidDataException or CryptographicException)
         {
+            if (created) Run("sc.exe", ["delete", ServiceName]);
             return ExitWriteFailed;
         }
     }

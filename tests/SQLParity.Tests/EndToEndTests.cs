@@ -61,6 +61,8 @@ public class EndToEndTests
         using var s = new StandIns();
         var settings = SettingsLoader.Load();
         var (sql01, sql02, sql03) = (s.Names[0], s.Names[1], s.Names[2]);
+        // SQL03 already has the same job as SQL02.
+        s.States[2].Jobs.Add(SqlServerStandIn.InstanceState.Load(Path.Combine(s.Root, "sql02.json")).Jobs.Single(j => j.Name == "Old cleanup"));
         var picks = new List<ApplyTarget>
         {
             // Copy from a server to named servers: SQL01 and SQL02 take SQL03's operator.
@@ -72,6 +74,7 @@ public class EndToEndTests
         };
         var run = await new SyncRunner(settings).RunAsync(true, CancellationToken.None, picks);
         Assert.Null(run.Message);
+        Assert.Equal(ApplyStatus.Succeeded, Item(run, "Job", "Old cleanup", sql02).Applied);
         Assert.Equal("dba-oncall@corp.example", s.States[0].Operators.Single().Email);
         Assert.Equal("dba-oncall@corp.example", s.States[1].Operators.Single().Email);
         Assert.All(s.States, st => Assert.Contains(st.Jobs, j => j.Name == "Old cleanup"));
@@ -81,6 +84,13 @@ public class EndToEndTests
 
         var after = await new SyncRunner(settings).RunAsync(false, CancellationToken.None);
         Assert.False(Has(after, "Operator", "DBA Team") || Has(after, "Job", "Old cleanup"));
+
+        // Copying to the others leaves a copy that another server already has, and that differs, as it is.
+        s.States[0].Jobs.RemoveAll(j => j.Name == "Old cleanup");
+        s.States[2].Jobs.Single(j => j.Name == "Old cleanup").Description = "kept on SQL03";
+        await new SyncRunner(settings).RunAsync(true, CancellationToken.None, [picks[1]]);
+        Assert.Contains(s.States[0].Jobs, j => j.Name == "Old cleanup");
+        Assert.Equal("kept on SQL03", s.States[2].Jobs.Single(j => j.Name == "Old cleanup").Description);
     }
 
     [Fact]

@@ -97,6 +97,14 @@ public class RowPlannerTests
         Assert.Equal(expected, string.Join("; ", actions.Select(a => $"{a.Kind}:{a.From}>{string.Join(",", a.Servers)}")));
     }
 
+    [Theory]
+    [InlineData("Login", "Like B", "A", "DELETE")]
+    [InlineData("DbUser", "Like B", "A", null)]
+    [InlineData("Login", "Like D", "A", null)]
+    [InlineData("Login", "Like D B=Never", "B", null)]
+    public void EffectShowsOnlyWhatTheActionsDo(string row, string plan, string server, string? expected)
+        => Assert.Equal(expected, RowPlanner.Effect(V(row), P(plan), server));
+
     [Fact]
     public void SummaryAndBarTextCountPlansAndActions()
     {

@@ -445,7 +445,7 @@ public static class DriftEngine
             {
                 // Non-dynamic settings need a service restart, which a sync tool
                 // must never trigger silently: hand the operator the exact commands.
-                var script = $"EXEC sys.sp_configure N'{s.Name.Replace("'", "''")}', {s.ValueInUse}; RECONFIGURE;";
+                var script = string.Join(" ", ScriptBuilder.SetConfig(s.Name, s.ValueInUse, t.IsAdvanced, targetShowsAdvanced));
                 item.Note = "A server setting that only takes effect after the SQL Server service on " +
                     $"{target.Replica} is restarted, so SQLParity does not change it.";
                 item.ManualActions.Add($"On {target.Replica} run: {script} then restart the SQL Server service (when it suits you).");

@@ -479,10 +479,10 @@ public sealed class SyncRunner
             var diff = DriftEngine.Compare(from, other, _settings.ScopeFor(groupName), context)
                 .FirstOrDefault(c => c.ObjectType.Equals(extra.ObjectType, StringComparison.OrdinalIgnoreCase)
                                   && c.Name.Equals(extra.Name, StringComparison.OrdinalIgnoreCase));
-            // An object that already matches, or a difference that can't be fixed automatically,
-            // is reported as a problem for that server. Objects that exist but differ are also
-            // overwritten here.
-            if (diff is not { Kind: DriftKind.Missing or DriftKind.Different } || !diff.AutoFixable)
+            // A server that already has the object, alike or not, is left as it is. A missing
+            // object that can't be copied automatically is reported as a problem for that server.
+            if (diff is not { Kind: DriftKind.Missing }) continue;
+            if (!diff.AutoFixable)
             {
                 failures.Add($"{other.Replica}: {diff?.Note ?? "can't be copied automatically"}");
                 continue;

@@ -114,6 +114,8 @@ public static class RowPlanner
                 if (winner is null) return null;
                 // The winner is checked before any leave setting, so the winner always reads KEEP.
                 if (server.Equals(winner, StringComparison.OrdinalIgnoreCase)) return "KEEP (the version to copy)";
+                // As in Actions, a winner that was not read plans nothing.
+                if (view.StateOf(winner) == CellState.NotRead) return null;
                 // Leave settings take precedence over NotRead and Conflict.
                 if (plan.LeaveOf(server) == LeaveKind.Never)
                     return state == CellState.Absent ? "stays off, never report" : "left as it is";
@@ -124,7 +126,7 @@ public static class RowPlanner
                 if (Has(winnerState))
                     return state switch { CellState.Absent => "<- create", CellState.Different => "<- change",
                         CellState.Present when winnerState == CellState.Different => "<- change", _ => null };
-                return view.ExistsOn(server) ? "DELETE" : null;
+                return ObjectKinds.CanDelete(view.ObjectType) && view.ExistsOn(server) ? "DELETE" : null;
             }
         }
         return null;
