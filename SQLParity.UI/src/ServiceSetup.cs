@@ -198,9 +198,9 @@ internal static class ServiceSetup
             // Local users may modify the state and licence folders.
             // The account the service runs under gets the log and report folders.
             // ICACLS's machine-independent names, so the service also runs on a Windows in another language.
-            const string everyone = "*S-1-5-32-545";   // BUILTIN\Users
-            Run("icacls.exe", [Paths.StateDir, "/grant", everyone + ":(OI)(CI)M"]);
-            Run("icacls.exe", [Paths.LicenseDir, "/grant", everyone + ":(OI)(CI)M"]);
+            const string users = "*S-1-5-32-545";   // BUILTIN\Users
+            Run("icacls.exe", [Paths.StateDir, "/grant", users + ":(OI)(CI)M"]);
+            Run("icacls.exe", [Paths.LicenseDir, "/grant", users + ":(OI)(CI)M"]);
             if (!string.IsNullOrWhiteSpace(request.Account))
             {
                 foreach (var dir in (string[]) [Paths.LogDir, Paths.ReportDir])

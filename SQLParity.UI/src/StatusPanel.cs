@@ -541,7 +541,7 @@ internal sealed class StatusPanel : UserControl
             else { _copyTargets.Items.Clear(); _targetServers = []; }
             _neverOnLeft.Checked = plan.Mode == PlanMode.Like && (plan.Leave?.Values.Contains(LeaveKind.Never) ?? false);
 
-            var dump = v.InfoOnly;
+            var infoOnly = v.InfoOnly;
             var isCfg = ObjectKinds.IsConfig(v.ObjectType);
             var canIgnore = ObjectKinds.CanIgnoreDifference(v.ObjectType);
             _rbCopy.Text = isCfg
@@ -551,9 +551,9 @@ internal sealed class StatusPanel : UserControl
             _rbNever.Text = canIgnore
                 ? "Never report this difference on the servers where it differs (it is meant to be that way; you can undo that on the Groups tab)"
                 : "Never report it as missing (kept in the settings; you can undo that on the Groups tab)";
-            _rbCopy.Visible = _copyBox.Visible = !dump;
+            _rbCopy.Visible = _copyBox.Visible = !infoOnly;
             _rbDelete.Visible = ObjectKinds.CanDelete(v.ObjectType);
-            _rbCopy.Enabled = !dump && src is not null && _targetServers.Count > 0;
+            _rbCopy.Enabled = !infoOnly && src is not null && _targetServers.Count > 0;
             _rbDelete.Enabled = ObjectKinds.CanDelete(v.ObjectType) && v.Servers.Any(s => v.ExistsOn(s) && !v.IsCompareOnly(s));
             _rbNever.Enabled = v.IgnorableServers.Any();
 
@@ -1051,7 +1051,7 @@ internal sealed class StatusPanel : UserControl
     private bool Passes(Row r)
     {
         var show = _show.Selected;
-        if (show is { Count: > 0 } && !show.Any(show => show switch
+        if (show is { Count: > 0 } && !show.Any(choice => choice switch
         {
             "Fixable" => r.Items.Any(IsFixable),
             "Not fixable" => r.Items.Any(i => !i.AutoFixable),
@@ -1368,7 +1368,7 @@ internal sealed class StatusPanel : UserControl
         var fields = v.Fields;
         foreach (var field in fields)
         {
-            var refs = v.ValueOf(v.Reference, field);
+            var referenceValue = v.ValueOf(v.Reference, field);
             // The same cell colours the list uses.
             var values = servers.Select(s => CompareValue(v, field, s)).ToList();
             var i = _cmp.Rows.Add(new object[] { field }.Concat(values.Select(x => x.Text)).ToArray());
@@ -1380,7 +1380,7 @@ internal sealed class StatusPanel : UserControl
                 {
                     CompareState.Absent => Row.Absent,
                     CompareState.NotRead => Row.NotRead,
-                    _ => refs is null || values[k].Text == refs ? Row.Present : Row.Changed,
+                    _ => referenceValue is null || values[k].Text == referenceValue ? Row.Present : Row.Changed,
                 };
             }
         }

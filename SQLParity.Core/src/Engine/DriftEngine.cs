@@ -478,8 +478,8 @@ public static class DriftEngine
                 var create = NewItem("Job", s.Name, source, target, DriftKind.Missing);
                 // The expected enabled state, not the source's raw flag, goes into the diff, so
                 // the Missing row shows what will actually be created.
-                var childMissing = WithEnabled(s.HeaderFields(includeOwner: true), expectedEnabled).Concat(s.ChildFields()).ToDictionary(k => k.Key, v => v.Value);
-                create.Diffs = Diff(childMissing, new Dictionary<string, string>());
+                var fields = WithEnabled(s.HeaderFields(includeOwner: true), expectedEnabled).Concat(s.ChildFields()).ToDictionary(k => k.Key, v => v.Value);
+                create.Diffs = Diff(fields, new Dictionary<string, string>());
                 create.Statements.Add(ScriptBuilder.CreateJob(s, expectedEnabled, target));
                 NoteMissingDependencies(s, target, create);
                 items.Add(create.Seal());
@@ -545,7 +545,7 @@ public static class DriftEngine
     {
         // Changes the caller's map in place and returns it. The header maps passed in are used
         // only for this one diff.
-        fields["enabled"] = F.Bit(enabled);
+        fields["enabled"] = FieldText.Bit(enabled);
         return fields;
     }
 

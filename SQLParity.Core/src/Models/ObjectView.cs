@@ -130,13 +130,13 @@ public sealed record ObjectView
     /// </summary>
     public ObjectView WithReference(string server)
     {
-        var newGoldenReplica = Servers.FirstOrDefault(s => s.Equals(server, StringComparison.OrdinalIgnoreCase));
+        var newReference = Servers.FirstOrDefault(s => s.Equals(server, StringComparison.OrdinalIgnoreCase));
         // An unknown server, the current reference, or an unread server returns the same instance
         // unchanged.
-        if (newGoldenReplica == null || newGoldenReplica.Equals(Reference, StringComparison.OrdinalIgnoreCase)
-            || StateOf(newGoldenReplica) == CellState.NotRead) return this;
-        var oldExists = ExistsOn(newGoldenReplica);
-        var oldConflict = StateOf(newGoldenReplica) == CellState.Conflict;
+        if (newReference == null || newReference.Equals(Reference, StringComparison.OrdinalIgnoreCase)
+            || StateOf(newReference) == CellState.NotRead) return this;
+        var oldExists = ExistsOn(newReference);
+        var oldConflict = StateOf(newReference) == CellState.Conflict;
         var fields = Fields;
         var st = new Dictionary<string, CellState>(StringComparer.OrdinalIgnoreCase);
         foreach (var s in Servers)
@@ -146,13 +146,13 @@ public sealed record ObjectView
             // the new reference lacks it, every holder is Present, which Problems reports as "Only
             // on". Conflict on either side wins over a field comparison.
             st[s] = cs == CellState.NotRead ? CellState.NotRead
-                : s.Equals(newGoldenReplica, StringComparison.OrdinalIgnoreCase) ? (oldExists ? CellState.Present : CellState.Absent)
+                : s.Equals(newReference, StringComparison.OrdinalIgnoreCase) ? (oldExists ? CellState.Present : CellState.Absent)
                 : !ExistsOn(s) ? CellState.Absent
                 : !oldExists ? CellState.Present
                 : (oldConflict || cs == CellState.Conflict) ? CellState.Conflict
-                : Differs(s, newGoldenReplica, fields) ? CellState.Different : CellState.Present;
+                : Differs(s, newReference, fields) ? CellState.Different : CellState.Present;
         }
-        return this with { Reference = newGoldenReplica, States = st };
+        return this with { Reference = newReference, States = st };
     }
 
     /// <summary>
@@ -207,32 +207,32 @@ public sealed record ObjectView
     public static List<ObjectView> Build(RunResult run)
     {
         var raw = new List<ObjectView>();
-        foreach (var pr in run.Groups)
+        foreach (var groupResult in run.Groups)
         {
-            var reference = pr.SourceReplica;
+            var reference = groupResult.SourceReplica;
             // Groups without a source replica produce no views.
             if (string.IsNullOrWhiteSpace(reference)) continue; // no single left-hand side
-            var allServers = pr.Replicas.Select(r => r.Name).ToList();
-            var unreachable = pr.Replicas.Where(r => !r.Reachable).Select(r => r.Name)
+            var allServers = groupResult.Replicas.Select(r => r.Name).ToList();
+            var unreachable = groupResult.Replicas.Where(r => !r.Reachable).Select(r => r.Name)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             // Names are grouped case-insensitively, but the type must match exactly. The shown
             // name comes from the first item.
-            foreach (var g in pr.Items.GroupBy(i => (i.ObjectType, Name: i.Name.ToLowerInvariant())))
+            foreach (var g in groupResult.Items.GroupBy(i => (i.ObjectType, Name: i.Name.ToLowerInvariant())))
             {
-                var its = g.ToList();
+                var items = g.ToList();
                 // A single Extra item means the reference lacks the object. The reference, and
                 // every server without its own item, is then Absent.
-                var setOnGoldenReferenceSide = !its.Any(i => i.Kind == DriftKind.Extra);
+                var referenceHasIt = !items.Any(i => i.Kind == DriftKind.Extra);
                 var st = new Dictionary<string, CellState>(StringComparer.OrdinalIgnoreCase);
                 foreach (var s in allServers)
                 {
                     // Unreachable servers are NotRead whatever items they have.
                     if (unreachable.Contains(s)) st[s] = CellState.NotRead;
-                    else if (s.Equals(reference, StringComparison.OrdinalIgnoreCase)) st[s] = setOnGoldenReferenceSide ? CellState.Present : CellState.Absent;
+                    else if (s.Equals(reference, StringComparison.OrdinalIgnoreCase)) st[s] = referenceHasIt ? CellState.Present : CellState.Absent;
                     else
                     {
-                        var own = its.FirstOrDefault(i => i.TargetReplica.Equals(s, StringComparison.OrdinalIgnoreCase));
-                        st[s] = own == null ? (setOnGoldenReferenceSide ? CellState.Present : CellState.Absent)
+                        var own = items.FirstOrDefault(i => i.TargetReplica.Equals(s, StringComparison.OrdinalIgnoreCase));
+                        st[s] = own == null ? (referenceHasIt ? CellState.Present : CellState.Absent)
                             : own.Kind switch
                             {
                                 DriftKind.Missing => own.Applied == ApplyStatus.Succeeded ? CellState.Present : CellState.Absent,
@@ -244,8 +244,8 @@ public sealed record ObjectView
                     }
                 }
                 // Each raw view has exactly one group, so Group never indexes an empty list.
-                raw.Add(new ObjectView(new[] { pr.Name }, its[0].ObjectType, its[0].Name, reference, allServers, its, st,
-                    pr.CheckedUtc) { CompareOnly = pr.CompareOnly });
+                raw.Add(new ObjectView(new[] { groupResult.Name }, items[0].ObjectType, items[0].Name, reference, allServers, items, st,
+                    groupResult.CheckedUtc) { CompareOnly = groupResult.CompareOnly });
             }
         }
         // Views merge only when type, name, reference, servers, item keys and compare-only servers

@@ -34,8 +34,8 @@ public sealed class LinkedServerInfo
     /// </summary>
     public SortedDictionary<string, string> DefinitionFields() => new(StringComparer.Ordinal)
     {
-        ["product"] = F.Str(Product), ["provider"] = F.Str(Provider), ["dataSource"] = F.Str(DataSource),
-        ["location"] = F.Str(Location), ["providerString"] = F.Str(ProviderString), ["catalog"] = F.Str(Catalog),
+        ["product"] = FieldText.Str(Product), ["provider"] = FieldText.Str(Provider), ["dataSource"] = FieldText.Str(DataSource),
+        ["location"] = FieldText.Str(Location), ["providerString"] = FieldText.Str(ProviderString), ["catalog"] = FieldText.Str(Catalog),
     };
 
     /// <summary>
@@ -44,12 +44,12 @@ public sealed class LinkedServerInfo
     /// </summary>
     public SortedDictionary<string, string> OptionFields() => new(StringComparer.Ordinal)
     {
-        ["option:connect timeout"] = F.Num(ConnectTimeout), ["option:query timeout"] = F.Num(QueryTimeout),
-        ["option:data access"] = F.Bit(DataAccess), ["option:rpc"] = F.Bit(Rpc), ["option:rpc out"] = F.Bit(RpcOut),
-        ["option:collation compatible"] = F.Bit(CollationCompatible),
-        ["option:use remote collation"] = F.Bit(UseRemoteCollation),
-        ["option:collation name"] = F.Str(CollationName),
-        ["option:lazy schema validation"] = F.Bit(LazySchemaValidation),
+        ["option:connect timeout"] = FieldText.Num(ConnectTimeout), ["option:query timeout"] = FieldText.Num(QueryTimeout),
+        ["option:data access"] = FieldText.Bit(DataAccess), ["option:rpc"] = FieldText.Bit(Rpc), ["option:rpc out"] = FieldText.Bit(RpcOut),
+        ["option:collation compatible"] = FieldText.Bit(CollationCompatible),
+        ["option:use remote collation"] = FieldText.Bit(UseRemoteCollation),
+        ["option:collation name"] = FieldText.Str(CollationName),
+        ["option:lazy schema validation"] = FieldText.Bit(LazySchemaValidation),
     };
 
     public SortedDictionary<string, string> MappingFields()

@@ -101,8 +101,8 @@ public sealed class LoginInfo
         var f = new SortedDictionary<string, string>(StringComparer.Ordinal)
         {
             ["type"] = Type.ToString(),
-            ["disabled"] = F.Bit(IsDisabled),
-            ["defaultDatabase"] = F.Str(DefaultDatabase)
+            ["disabled"] = FieldText.Bit(IsDisabled),
+            ["defaultDatabase"] = FieldText.Str(DefaultDatabase)
         };
         // Password and password policy are only reported for a SQL login.
         if (IsSql)
@@ -110,8 +110,8 @@ public sealed class LoginInfo
             // Upper-case hex, so the bytes 0x01 0xAB read "01AB". A null hash reads as an empty
             // string.
             f["passwordHash"] = PasswordHash is null ? "" : Convert.ToHexString(PasswordHash);
-            f["checkPolicy"] = F.Bit(CheckPolicy);
-            f["checkExpiration"] = F.Bit(CheckExpiration);
+            f["checkPolicy"] = FieldText.Bit(CheckPolicy);
+            f["checkExpiration"] = FieldText.Bit(CheckExpiration);
         }
         if (includeRoles)
             foreach (var role in ServerRoles) f["role:" + role] = "member";
@@ -150,8 +150,8 @@ public sealed class DriveVolume
     public SortedDictionary<string, string> Fields() => new(StringComparer.Ordinal)
     {
         ["size (GB)"] = Gb(TotalBytes).ToString(System.Globalization.CultureInfo.InvariantCulture),
-        ["file system"] = F.Str(FileSystem),
-        ["label"] = F.Str(Label),
+        ["file system"] = FieldText.Str(FileSystem),
+        ["label"] = FieldText.Str(Label),
         ["holds"] = string.Join(", ", Holds.OrderBy(h => h, StringComparer.Ordinal))
     };
 
@@ -207,7 +207,7 @@ public sealed class DbPrincipalInfo
         if (!IsRole)
         {
             f["type"] = Type.ToString();
-            f["defaultSchema"] = F.Str(DefaultSchema);
+            f["defaultSchema"] = FieldText.Str(DefaultSchema);
             // With no login, INSTANCE authentication (matched without case) marks the user as
             // orphaned. Any other value reads plain "(none)".
             f["login"] = LoginName ?? (string.Equals(Authentication, "INSTANCE", StringComparison.OrdinalIgnoreCase)
@@ -252,24 +252,24 @@ public sealed class OperatorInfo
     /// </summary>
     public SortedDictionary<string, string> Fields() => new(StringComparer.Ordinal)
     {
-        ["enabled"] = F.Bit(Enabled),
-        ["email"] = F.Str(Email),
-        ["pager"] = F.Str(Pager),
-        ["netSend"] = F.Str(NetSend),
-        ["weekdayPagerStart"] = F.Num(WeekdayPagerStart),
-        ["weekdayPagerEnd"] = F.Num(WeekdayPagerEnd),
-        ["saturdayPagerStart"] = F.Num(SaturdayPagerStart),
-        ["saturdayPagerEnd"] = F.Num(SaturdayPagerEnd),
-        ["sundayPagerStart"] = F.Num(SundayPagerStart),
-        ["sundayPagerEnd"] = F.Num(SundayPagerEnd),
-        ["pagerDays"] = F.Num(PagerDays)
+        ["enabled"] = FieldText.Bit(Enabled),
+        ["email"] = FieldText.Str(Email),
+        ["pager"] = FieldText.Str(Pager),
+        ["netSend"] = FieldText.Str(NetSend),
+        ["weekdayPagerStart"] = FieldText.Num(WeekdayPagerStart),
+        ["weekdayPagerEnd"] = FieldText.Num(WeekdayPagerEnd),
+        ["saturdayPagerStart"] = FieldText.Num(SaturdayPagerStart),
+        ["saturdayPagerEnd"] = FieldText.Num(SaturdayPagerEnd),
+        ["sundayPagerStart"] = FieldText.Num(SundayPagerStart),
+        ["sundayPagerEnd"] = FieldText.Num(SundayPagerEnd),
+        ["pagerDays"] = FieldText.Num(PagerDays)
     };
 }
 
 /// <summary>
 /// Field renderers. Null becomes an empty string, so a null and an empty value compare equal.
 /// </summary>
-internal static class F
+internal static class FieldText
 {
     public static string Bit(bool? v) => v is null ? "" : v.Value ? "1" : "0";
     /// <summary>

@@ -43,15 +43,15 @@ public sealed class JobInfo
         // fields in the same order.
         var f = new SortedDictionary<string, string>(StringComparer.Ordinal)
         {
-            ["description"] = F.Str(Description), ["category"] = Category, ["startStepId"] = F.Num(StartStepId),
-            ["notifyEventLog"] = F.Num(NotifyEventLog), ["notifyEmail"] = F.Num(NotifyEmail),
-            ["notifyNetSend"] = F.Num(NotifyNetSend), ["notifyPage"] = F.Num(NotifyPage),
-            ["deleteLevel"] = F.Num(DeleteLevel), ["emailOperator"] = F.Str(EmailOperator),
-            ["pageOperator"] = F.Str(PageOperator), ["netSendOperator"] = F.Str(NetSendOperator),
+            ["description"] = FieldText.Str(Description), ["category"] = Category, ["startStepId"] = FieldText.Num(StartStepId),
+            ["notifyEventLog"] = FieldText.Num(NotifyEventLog), ["notifyEmail"] = FieldText.Num(NotifyEmail),
+            ["notifyNetSend"] = FieldText.Num(NotifyNetSend), ["notifyPage"] = FieldText.Num(NotifyPage),
+            ["deleteLevel"] = FieldText.Num(DeleteLevel), ["emailOperator"] = FieldText.Str(EmailOperator),
+            ["pageOperator"] = FieldText.Str(PageOperator), ["netSendOperator"] = FieldText.Str(NetSendOperator),
         };
         // When includeOwner is false, the "owner" key is left out entirely rather than set to an
         // empty value, so no owner row appears at all.
-        if (includeOwner) f["owner"] = F.Str(Owner);
+        if (includeOwner) f["owner"] = FieldText.Str(Owner);
         return f;
     }
 
@@ -106,15 +106,15 @@ public sealed class JobStepInfo
     /// </summary>
     public SortedDictionary<string, string> Fields() => new(StringComparer.Ordinal)
     {
-        ["name"] = Name, ["subsystem"] = Subsystem, ["command"] = F.Str(Command),
-        ["flags"] = F.Num(Flags), ["additionalParameters"] = F.Str(AdditionalParameters),
-        ["cmdExecSuccessCode"] = F.Num(CmdExecSuccessCode), ["onSuccessAction"] = F.Num(OnSuccessAction),
-        ["onSuccessStep"] = F.Num(OnSuccessStep), ["onFailAction"] = F.Num(OnFailAction),
-        ["onFailStep"] = F.Num(OnFailStep), ["server"] = F.Str(Server),
-        ["database"] = F.Str(DatabaseName), ["databaseUser"] = F.Str(DatabaseUser),
-        ["retryAttempts"] = F.Num(RetryAttempts), ["retryInterval"] = F.Num(RetryInterval),
-        ["osRunPriority"] = F.Num(OsRunPriority), ["outputFile"] = F.Str(OutputFile),
-        ["proxy"] = F.Str(Proxy),
+        ["name"] = Name, ["subsystem"] = Subsystem, ["command"] = FieldText.Str(Command),
+        ["flags"] = FieldText.Num(Flags), ["additionalParameters"] = FieldText.Str(AdditionalParameters),
+        ["cmdExecSuccessCode"] = FieldText.Num(CmdExecSuccessCode), ["onSuccessAction"] = FieldText.Num(OnSuccessAction),
+        ["onSuccessStep"] = FieldText.Num(OnSuccessStep), ["onFailAction"] = FieldText.Num(OnFailAction),
+        ["onFailStep"] = FieldText.Num(OnFailStep), ["server"] = FieldText.Str(Server),
+        ["database"] = FieldText.Str(DatabaseName), ["databaseUser"] = FieldText.Str(DatabaseUser),
+        ["retryAttempts"] = FieldText.Num(RetryAttempts), ["retryInterval"] = FieldText.Num(RetryInterval),
+        ["osRunPriority"] = FieldText.Num(OsRunPriority), ["outputFile"] = FieldText.Str(OutputFile),
+        ["proxy"] = FieldText.Str(Proxy),
     };
 }
 
@@ -144,10 +144,10 @@ public sealed class JobScheduleInfo
     /// </summary>
     public SortedDictionary<string, string> Fields() => new(StringComparer.Ordinal)
     {
-        ["enabled"] = F.Bit(Enabled), ["freqType"] = F.Num(FreqType), ["freqInterval"] = F.Num(FreqInterval),
-        ["freqSubdayType"] = F.Num(FreqSubdayType), ["freqSubdayInterval"] = F.Num(FreqSubdayInterval),
-        ["freqRelativeInterval"] = F.Num(FreqRelativeInterval), ["freqRecurrenceFactor"] = F.Num(FreqRecurrenceFactor),
-        ["activeStartDate"] = F.Num(ActiveStartDate), ["activeEndDate"] = F.Num(ActiveEndDate),
-        ["activeStartTime"] = F.Num(ActiveStartTime), ["activeEndTime"] = F.Num(ActiveEndTime),
+        ["enabled"] = FieldText.Bit(Enabled), ["freqType"] = FieldText.Num(FreqType), ["freqInterval"] = FieldText.Num(FreqInterval),
+        ["freqSubdayType"] = FieldText.Num(FreqSubdayType), ["freqSubdayInterval"] = FieldText.Num(FreqSubdayInterval),
+        ["freqRelativeInterval"] = FieldText.Num(FreqRelativeInterval), ["freqRecurrenceFactor"] = FieldText.Num(FreqRecurrenceFactor),
+        ["activeStartDate"] = FieldText.Num(ActiveStartDate), ["activeEndDate"] = FieldText.Num(ActiveEndDate),
+        ["activeStartTime"] = FieldText.Num(ActiveStartTime), ["activeEndTime"] = FieldText.Num(ActiveEndTime),
     };
 }

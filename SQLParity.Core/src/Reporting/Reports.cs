@@ -115,25 +115,25 @@ public static class ReportWriter
 
 		if (run.Message != null)
 		{
-			sb.Append($"<div class=\"card warn\">{em(run.Message)}</div>");
+			sb.Append($"<div class=\"card warn\">{HtmlEncode(run.Message)}</div>");
 		}
 
 		foreach (var g in run.Groups)
 		{
-			sb.Append($"<h2>{em(g.Name)} <span class=\"muted\">source: {em(g.SourceReplica ?? "none")} &middot; last checked {g.CheckedUtc:yyyy-MM-dd HH:mm:ss} UTC</span></h2>");
+			sb.Append($"<h2>{HtmlEncode(g.Name)} <span class=\"muted\">source: {HtmlEncode(g.SourceReplica ?? "none")} &middot; last checked {g.CheckedUtc:yyyy-MM-dd HH:mm:ss} UTC</span></h2>");
 
 			sb.Append("<div class=\"card\"><table><tr><th>Replica</th><th>Role</th><th>Version</th><th>Status</th></tr>");
 			foreach (var r in g.Replicas)
 			{
 				// Unreachable replicas show their error text in place of a status word.
-				sb.Append($"<tr><td>{em(r.Name)}</td><td>{r.Role}</td><td>{em(r.Version)}</td><td class=\"{(r.Reachable ? "ok" : "bad")}\">{(r.Reachable ? "reachable" : em(r.Error))}</td></tr>");
+				sb.Append($"<tr><td>{HtmlEncode(r.Name)}</td><td>{r.Role}</td><td>{HtmlEncode(r.Version)}</td><td class=\"{(r.Reachable ? "ok" : "bad")}\">{(r.Reachable ? "reachable" : HtmlEncode(r.Error))}</td></tr>");
 			}
 
 			sb.Append("</table></div>");
 
 			foreach (string e in g.Errors)
 			{
-				sb.Append($"<div class=\"card bad\">{em(e)}</div>");
+				sb.Append($"<div class=\"card bad\">{HtmlEncode(e)}</div>");
 			}
 
 			if (g.Items.Count == 0 && g.Errors.Count == 0)
@@ -145,11 +145,11 @@ public static class ReportWriter
 			// pluralises by appending "s" to the type name.
 			foreach (var group in g.Items.GroupBy(i => i.ObjectType))
 			{
-				sb.Append($"<h3>{em(group.Key)}s <span class=\"pill\">{group.Count()}</span></h3>");
+				sb.Append($"<h3>{HtmlEncode(group.Key)}s <span class=\"pill\">{group.Count()}</span></h3>");
 				foreach (var item in group)
 				{
-					string kcls = item.Kind == DriftKind.Conflict ? "bad" : item.Kind == DriftKind.Extra ? "muted" : "warn";
-					sb.Append($"<div class=\"card\"><strong>{em(item.Name)}</strong> <span class=\"pill {kcls}\">{item.Kind}</span> on {em(item.TargetReplica)}");
+					string kindClass = item.Kind == DriftKind.Conflict ? "bad" : item.Kind == DriftKind.Extra ? "muted" : "warn";
+					sb.Append($"<div class=\"card\"><strong>{HtmlEncode(item.Name)}</strong> <span class=\"pill {kindClass}\">{item.Kind}</span> on {HtmlEncode(item.TargetReplica)}");
 					if (item.Applied != ApplyStatus.NotApplied)
 					{
 						sb.Append($" <span class=\"pill {(item.Applied == ApplyStatus.Succeeded ? "ok" : "bad")}\">{item.Applied}</span>");
@@ -157,23 +157,23 @@ public static class ReportWriter
 
 					if (item.Note != null)
 					{
-						sb.Append($"<div class=\"muted\">{em(item.Note)}</div>");
+						sb.Append($"<div class=\"muted\">{HtmlEncode(item.Note)}</div>");
 					}
 
 					LoginActivity? a = item.Activity;
 					if (a != null)
 					{
-						sb.Append($"<div class=\"muted\">Last used: {em(a.Short())}</div>");
+						sb.Append($"<div class=\"muted\">Last used: {HtmlEncode(a.Short())}</div>");
 					}
 
 					if (item.ApplyError != null)
 					{
-						sb.Append($"<div class=\"bad\">{em(item.ApplyError)}</div>");
+						sb.Append($"<div class=\"bad\">{HtmlEncode(item.ApplyError)}</div>");
 					}
 
 					foreach (string m in item.ManualActions)
 					{
-						sb.Append($"<div class=\"warn\">Manual: {em(m)}</div>");
+						sb.Append($"<div class=\"warn\">Manual: {HtmlEncode(m)}</div>");
 					}
 
 					if (item.Diffs.Count > 0)
@@ -183,7 +183,7 @@ public static class ReportWriter
 						// more".
 						foreach (var d in item.Diffs.Take(60))
 						{
-							sb.Append($"<tr><td>{em(d.Field)}</td><td>{em(d.Source ?? "(absent)")}</td><td>{em(d.Target ?? "(absent)")}</td></tr>");
+							sb.Append($"<tr><td>{HtmlEncode(d.Field)}</td><td>{HtmlEncode(d.Source ?? "(absent)")}</td><td>{HtmlEncode(d.Target ?? "(absent)")}</td></tr>");
 						}
 
 						if (item.Diffs.Count > 60)
@@ -198,7 +198,7 @@ public static class ReportWriter
 					{
 						// Batches are joined with GO lines so the preview can be pasted and run as
 						// a single script.
-						sb.Append($"<details><summary>Fix script ({item.PreviewScript.Count} batch)</summary><pre>{em(string.Join("\nGO\n", item.PreviewScript))}</pre></details>");
+						sb.Append($"<details><summary>Fix script ({item.PreviewScript.Count} batch)</summary><pre>{HtmlEncode(string.Join("\nGO\n", item.PreviewScript))}</pre></details>");
 					}
 
 					sb.Append("</div>");
@@ -252,7 +252,7 @@ public static class ReportWriter
 	/// Every value from the run is passed through this before it goes into HTML. Null becomes an
 	/// empty string, so absent values render as blank cells.
 	/// </summary>
-	internal static string em(string? s) => WebUtility.HtmlEncode(s ?? "");
+	internal static string HtmlEncode(string? s) => WebUtility.HtmlEncode(s ?? "");
 }
 
 public static class StatusStore
