@@ -428,9 +428,8 @@ internal sealed class MultiSelectBox : Button
         AutoEllipsis = true;
         UseVisualStyleBackColor = true;
 
-        var host = new ToolStripControlHost(_list) { Margin = Padding.Empty, Padding = Padding.Empty, AutoSize = false };
-        _host = host;
-        _drop.Items.Add(host);
+        _host = new ToolStripControlHost(_list) { Margin = Padding.Empty, Padding = Padding.Empty, AutoSize = false };
+        _drop.Items.Add(_host);
 
         _list.ItemCheck += (_, e) => OnItemCheck(e);
         Click += (_, _) => ShowList();

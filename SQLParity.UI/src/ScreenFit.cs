@@ -16,7 +16,7 @@ internal static class ScreenFit
         form.AutoScaleDimensions = new System.Drawing.SizeF(96f, 96f);
         form.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
 
-        var designClient = (System.Drawing.Size?)null;
+        System.Drawing.Size? designClient = null;
         form.Shown += (_, _) =>
         {
             // The first client size seen is kept as the design size; later DPI changes must not

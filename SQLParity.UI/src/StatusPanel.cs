@@ -15,7 +15,7 @@ internal sealed class StatusPanel : UserControl
 {
     private const string All = "All";
     private static readonly string[] ShowChoices =
-        ["All", "Fixable", "Not fixable", "Applied OK", "Apply failed", "Missing", "Different", "Extra", "Conflict", "Errors"];
+        [All, "Fixable", "Not fixable", "Applied OK", "Apply failed", "Missing", "Different", "Extra", "Conflict", "Errors"];
 
     private readonly System.Windows.Forms.FlowLayoutPanel _choiceBody;
     /// <summary>
@@ -446,7 +446,7 @@ internal sealed class StatusPanel : UserControl
         // already loading and must not lose its own guard.
         var was = _loadingChoice;
         _loadingChoice = true;
-            _targetServers = v.Servers
+        _targetServers = v.Servers
             .Where(s => !s.Equals(winner, StringComparison.OrdinalIgnoreCase)
                 && !v.IsCompareOnly(s)
                 && v.StateOf(s) is CellState.Present or CellState.Absent or CellState.Different)

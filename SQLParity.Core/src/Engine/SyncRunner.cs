@@ -484,7 +484,7 @@ public sealed class SyncRunner
             if (diff is not { Kind: DriftKind.Missing }) continue;
             if (!diff.AutoFixable)
             {
-                failures.Add($"{other.Replica}: {diff?.Note ?? "can't be copied automatically"}");
+                failures.Add($"{other.Replica}: {diff.Note ?? "can't be copied automatically"}");
                 continue;
             }
             var target = gr.Replicas.First(r => r.Name.Equals(other.Replica, StringComparison.OrdinalIgnoreCase));

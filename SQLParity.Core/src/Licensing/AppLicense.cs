@@ -100,7 +100,7 @@ public static class AppLicense
     }
 
     /// <summary>
-    /// Patch the #55 gap: the shared library trusts whatever public key the signed
+    /// Closes a gap: the shared library trusts whatever public key the signed
     /// token carries. A token whose kid differs from the one clients ship is a
     /// substituted/forged key — rejected outright, no matter how valid its signature.
     /// </summary>
@@ -245,7 +245,7 @@ public static class AppLicense
         catch { }
 
         if (string.IsNullOrWhiteSpace(machineGuid))
-            return Guid.NewGuid().ToString("N"); // transient identity; never persisted (issue #71, P1#25)
+            return Guid.NewGuid().ToString("N"); // transient identity; never persisted
 
         // Trimming and lower-casing first make differently cased GUIDs hash alike. The product
         // prefix keeps this id distinct from other products' hashes of the same GUID.

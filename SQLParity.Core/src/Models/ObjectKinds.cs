@@ -6,36 +6,25 @@ namespace SQLParity.Core.Models;
 /// </summary>
 public static class ObjectKinds
 {
-    /// <summary>
-    /// Private copies let the is-patterns below match on constants; each value equals the public
-    /// member's name, e.g. "Hardware".
-    /// </summary>
-    const string hardwareType = nameof(Hardware);
-    const string driveType = nameof(Drive);
-    const string instanceType = nameof(Instance);
-    const string serverConfigType = nameof(ServerConfig);
-    const string userType = nameof(DbUser);
-    const string roleType = nameof(DbRole);
-
     /// <summary>Informational only.</summary>
-    public const string Hardware = hardwareType;
-    public const string Drive = driveType;
-    public const string Instance = instanceType;
+    public const string Hardware = "Hardware";
+    public const string Drive = "Drive";
+    public const string Instance = "Instance";
 
     /// <summary>A server setting.</summary>
-    public const string ServerConfig = serverConfigType;
+    public const string ServerConfig = "ServerConfig";
 
     /// <summary>A user in the current database.</summary>
-    public const string DbUser = userType;
+    public const string DbUser = "DbUser";
 
     /// <summary>A role in the current database.</summary>
-    public const string DbRole = roleType;
+    public const string DbRole = "DbRole";
 
     /// <summary>Whether <paramref name="type"/> is informational rather than a real object.</summary>
-    public static bool IsInfoOnly(string type) => type is hardwareType or driveType or instanceType;
+    public static bool IsInfoOnly(string type) => type is Hardware or Drive or Instance;
 
     /// <summary>Whether <paramref name="type"/> is a server setting.</summary>
-    public static bool IsConfig(string type) => type is serverConfigType;
+    public static bool IsConfig(string type) => type is ServerConfig;
 
     /// <summary>
     /// Whether a difference in <paramref name="type"/> can be ignored: informational readings,
@@ -45,7 +34,7 @@ public static class ObjectKinds
         => IsInfoOnly(type) || IsConfig(type) || IsDatabase(type);
 
     /// <summary>Whether <paramref name="type"/> is a database user or role.</summary>
-    public static bool IsDatabase(string type) => (type is userType or roleType);
+    public static bool IsDatabase(string type) => type is DbUser or DbRole;
 
     /// <summary>Whether <paramref name="type"/> is neither informational, a server setting, nor a database user or role.</summary>
     public static bool CanDelete(string type) => !IsInfoOnly(type) && !IsConfig(type) && !IsDatabase(type);
