@@ -6,7 +6,7 @@ using SQLParity.Core.Config;
 namespace SQLParity.UI;
 
 /// <summary>
-/// Saves sqlparity_config.json and the credential store from the UI.
+/// Saves the settings file (SQLParity.json) and the credential store from the UI.
 ///
 /// Writes **directly** when the account running it can - that is the normal case, because
 /// the default locations are under %ProgramData%. When they are not (the shared UI on a
